@@ -10,6 +10,19 @@ using Iced.Intel;
 
 namespace InFalsusChartAudio
 {
+    public enum CompatibilityMode
+    {
+        AutoCompatible,
+        VerifiedOnly
+    }
+
+    public interface IGameMetadata
+    {
+        int Resolve(MethodIdentity method);
+        void Validate(TypeContract type);
+        IDictionary<string, IntPtr> Fields { get; }
+    }
+
     public sealed class MethodIdentity
     {
         public string Key { get; set; }
@@ -234,7 +247,7 @@ namespace InFalsusChartAudio
         public static List<NativeReference> Decode(NativeImage image, int rva, int length, CompatibilityBudget budget)
         {
             image.Executable(rva, length);
-            var decoder = Decoder.Create(64, image.Read(rva, length), image.ImageBase + (uint)rva, DecoderOptions.None);
+            var decoder = Iced.Intel.Decoder.Create(64, image.Read(rva, length), image.ImageBase + (uint)rva, DecoderOptions.None);
             var found = new List<NativeReference>();
             while (decoder.IP < image.ImageBase + (uint)rva + (uint)length)
             {

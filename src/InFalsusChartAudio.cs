@@ -14,6 +14,21 @@ namespace InFalsusChartAudio
         }
     }
 
+    public enum AudioRoute
+    {
+        KeyboardHoldHit,
+        SideKeyHit
+    }
+
+    public struct AudioCue
+    {
+        public long Id;
+        public double TimeMs;
+        public double EndMs;
+        public AudioRoute Route;
+        public bool Loop;
+    }
+
     /// <summary>
     /// Plays chart cues in time order against a moving clock, submitting each cue once and rearming
     /// after a seek.
