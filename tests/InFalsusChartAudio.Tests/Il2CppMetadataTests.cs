@@ -9,10 +9,10 @@ public class Il2CppMetadataTests {
     [DllImport("GameAssembly")] private static extern nint stub_field(nint klass, string name, string type, nint typeClass, int flags, nint offset);
     [DllImport("GameAssembly")] private static extern nint stub_method(nint klass, string name, nint pointer, string result, string[] parameters, uint count, uint flags, [MarshalAs(UnmanagedType.I1)] bool generic);
 
-    private const long Base = 0x7f0000000000;
+    private static readonly nint Base = unchecked((nint)0x7f0000000000);
 
     private static void Method(nint klass, string name, int rva, string result = "System.Void", uint flags = 0, params string[] parameters) =>
-        stub_method(klass, name, (nint)(Base + rva), result, parameters, (uint)parameters.Length, flags, false);
+        stub_method(klass, name, Base + rva, result, parameters, (uint)parameters.Length, flags, false);
 
     private static MethodIdentity Identity(string name, params string[] parameters) =>
         new MethodIdentity { Key = name, Assembly = "Tests.Resolve", Type = "Game.Player", Name = name, Return = "System.Void", Parameters = parameters };
@@ -28,7 +28,7 @@ public class Il2CppMetadataTests {
         Method(klass, "get_Play", 0x4000, "System.Int32");
         Method(klass, "Pause", 0x5000);
         Method(klass, "Pause", 0x6000);
-        var metadata = new Il2CppMetadata((nint)Base);
+        var metadata = new Il2CppMetadata(Base);
         Assert.Equal(0x1234, metadata.Resolve(Identity("Play", "System.Int32")));
         Assert.StartsWith("Missing exact", Assert.Throws<InvalidDataException>(() => metadata.Resolve(Identity("Stop"))).Message);
         Assert.StartsWith("Ambiguous exact", Assert.Throws<InvalidDataException>(() => metadata.Resolve(Identity("Pause"))).Message);
@@ -47,7 +47,7 @@ public class Il2CppMetadataTests {
         stub_field(stub_class(image, "Game", "Track", 0, nint.Zero), "lanes", "Game.Lane", lane, 0, 0x10);
         TypeContract Contract(bool partial, params FieldContract[] fields) =>
             new TypeContract { Assembly = "Tests.Layout", Type = "Game.Lane", ValueSize = 0x18, Partial = partial, Fields = fields.ToList() };
-        var metadata = new Il2CppMetadata((nint)Base);
+        var metadata = new Il2CppMetadata(Base);
         metadata.Validate(Contract(false, Field("_speed", "System.Single", 0x10), Field("_count", "System.Int32", 0x14), Field("s_all", "Game.Lane[]", 0, true)));
         Assert.True(metadata.Fields.ContainsKey("Game.Lane._count"));
         var ex = Assert.Throws<InvalidDataException>(() => metadata.Validate(Contract(false, Field("_speed", "System.Single", 0x18), Field("_count", "System.Int32", 0x14, true))));
@@ -68,7 +68,7 @@ public class Il2CppMetadataTests {
         Method(klass, "ProcessNote", moved.Process);
         Method(klass, "AudioInit", moved.Init);
         var result = new CompatibilityResult();
-        CompatibilityEngine.Resolve(TestImage.Catalog(), new NativeImage(moved.Bytes), new Il2CppMetadata((nint)Base), CompatibilityMode.AutoCompatible, result, new CompatibilityBudget());
+        CompatibilityEngine.Resolve(TestImage.Catalog(), new NativeImage(moved.Bytes), new Il2CppMetadata(Base), CompatibilityMode.AutoCompatible, result, new CompatibilityBudget());
         Assert.Equal("AutoCompatible", result.Status);
         Assert.Equal(moved.Process, result.Addresses["ProcessNote"]);
         Assert.Equal(moved.Init, result.Addresses["AudioInit"]);
