@@ -86,8 +86,9 @@ public sealed class Il2CppMetadata : IGameMetadata {
         nint klass = Class(contract.Assembly, reached);
         foreach (string step in contract.FieldPath ?? new string[0]) {
             if (!FieldsOf(klass).TryGetValue(step, out nint field)) throw new InvalidDataException(contract.Type + ": missing path field " + step);
-            reached = TypeName(il2cpp_field_get_type(field));
-            klass = il2cpp_class_from_type(il2cpp_field_get_type(field));
+            nint type = il2cpp_field_get_type(field);
+            reached = TypeName(type);
+            klass = il2cpp_class_from_type(type);
         }
         if (MethodSignatures.Normalize(reached) != MethodSignatures.Normalize(contract.Type)) throw new InvalidDataException(contract.Type + ": path reaches " + reached);
         var errors = new List<string>();
