@@ -88,12 +88,13 @@ namespace InFalsusChartAudio
                 // A start within the first 50 ms rewinds to index 0, so cues at time zero still
                 // fire. After a skip request, cues at exactly now are passed over by seeking to
                 // now + 0.001.
-                position = LowerBound(skipCurrent ? now + 0.001 : (((!reseek) && now >= 0 && now <= 50) ? 0 : now));
+                double from = skipCurrent ? now + 0.001 : (((!reseek) && now >= 0 && now <= 50) ? 0 : now);
+                position = LowerBound(from);
                 foreach (AudioCue cue in Events)
                 {
                     // Loops that began before now and have not ended are resubmitted so they sound
-                    // after arming mid-chart. Scheduled cues are not resubmitted here.
-                    if (cue.Loop && ((cue.TimeMs < now || (skipCurrent && cue.TimeMs == now)) && cue.EndMs > now)) submit(cue, now);
+                    // after arming mid-chart. Cues from the cursor on are left to the pass below.
+                    if (cue.Loop && cue.TimeMs < from && ((cue.TimeMs < now || (skipCurrent && cue.TimeMs == now)) && cue.EndMs > now)) submit(cue, now);
                 }
                 armed = true;
                 skipCurrent = false;

@@ -72,6 +72,11 @@ public class ChartAudioTests {
         timeline.Reset(true);
         Step(300);
         Assert.Equal(new long[] { 4 }, sent);
+        sent.Clear();
+        var early = new AudioTimeline();
+        early.Events.Add(Loop(5, 10, 1000));
+        early.Advance(30, 80, (cue, at) => sent.Add(cue.Id), () => { });
+        Assert.Equal(new long[] { 5 }, sent);
     }
 
     [Fact]
