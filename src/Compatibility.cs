@@ -153,7 +153,7 @@ namespace InFalsusChartAudio
             MuteJump = muteJump;
         }
         public int Method(string key) { return methods[key]; }
-        public int L(string key) { return layout[key]; }
+        public int Layout(string key) { return layout[key]; }
         public IntPtr Field(string key) { return fields[key]; }
     }
 
