@@ -107,8 +107,7 @@ namespace InFalsusChartAudio
 
         public static CompatibilityCatalog Read(string json)
         {
-            System.Text.Json.JsonSerializerOptions options = null;
-            var catalog = System.Text.Json.JsonSerializer.Deserialize<CompatibilityCatalog>(json, options);
+            var catalog = System.Text.Json.JsonSerializer.Deserialize<CompatibilityCatalog>(json);
             if (catalog == null || catalog.Schema != 1 || !System.Version.TryParse(catalog.Version, out _))
                 throw new InvalidDataException("Unsupported compatibility schema/version");
             return catalog;
