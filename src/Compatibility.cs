@@ -255,7 +255,7 @@ namespace InFalsusChartAudio
                 int current = checked((int)(instruction.IP - image.ImageBase - (uint)rva));
                 // Guards against an endless loop when the decoder stops advancing.
                 if (instruction.Length == 0) throw new InvalidDataException("Decoder made no progress");
-                ConstantOffsets c = decoder.GetConstantOffsets(ref instruction);
+                ConstantOffsets c = decoder.GetConstantOffsets(in instruction);
                 if (instruction.IsIPRelativeMemoryOperand)
                     found.Add(new NativeReference { Offset = current + c.DisplacementOffset, Size = c.DisplacementSize, Kind = "Data", Target = checked((int)(instruction.IPRelativeMemoryAddress - image.ImageBase)) });
                 if (instruction.Op0Kind == OpKind.NearBranch64)
