@@ -88,7 +88,7 @@ namespace InFalsusChartAudio
                 // A start within the first 50 ms rewinds to index 0, so cues at time zero still
                 // fire. After a skip request, cues at exactly now are passed over by seeking to
                 // now + 0.001.
-                double from = skipCurrent ? now + 0.001 : (((!reseek) && now >= 0 && now <= 50) ? 0 : now);
+                double from = skipCurrent ? now + 0.001 : (!reseek && now >= 0 && now <= 50 ? 0 : now);
                 position = LowerBound(from);
                 foreach (AudioCue cue in Events)
                 {
